@@ -1,3 +1,4 @@
+using BFFCookieBridge.Entities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using RSAKeyEncryptionManagement.Interfaces;
@@ -58,7 +59,7 @@ namespace RSAKeyEncryptionManagement.Services
         /// <param name="apiKey">The original API key to encrypt</param>
         /// <param name="keyPurpose">The purpose of the API key</param>
         /// <returns>API key information</returns>
-        public async Task<ApiKeyInfo> CreateApiKeyAsync(string apiKey, string keyPurpose)
+        public async Task<ClientApiCredential> CreateApiKeyAsync(string apiKey, string keyPurpose)
         {
             // Any failure is logged and then rethrown. By that time the database row may already
             // be saved, with no matching private key stored.
@@ -77,9 +78,9 @@ namespace RSAKeyEncryptionManagement.Services
                 var expiresAt = createdAt.AddDays(_KeyExpiryDays);
 
                 // Create API key information
-                var apiKeyInfo = new ApiKeyInfo
+                var apiKeyInfo = new ClientApiCredential
                 {
-                    ClientKeyApiId = new ClientKeyApiId(Guid.NewGuid()),
+                    ClientKeyApiId = new ClientKeyApiId(Guid.Parse(keyId)),
                     PublicKey = publicKey,
                     EncryptedApiKey = encryptedApiKey,
                     Purpose = keyPurpose,
@@ -92,6 +93,7 @@ namespace RSAKeyEncryptionManagement.Services
                     IsActive = true,
                     CreatedBy = "System Application",
                     MerchantCode = _merchantCode,
+                    AuthTypeId = 2,
                 };
 
                 // Save API key information
@@ -117,18 +119,18 @@ namespace RSAKeyEncryptionManagement.Services
         /// <param name="keyId">Old API key ID to rotate</param>
         /// <param name="newApiKey">The new API key that needs to be encrypted</param>
         /// <returns>New API key information</returns>
-        public async Task<ApiKeyInfo> RotateApiKeyAsync(string keyId, string newApiKey)
+        public async Task<ClientApiCredential> RotateApiKeyAsync(string keyId, string newApiKey)
         {
-            // The existing key id is used to look up the record, while the new record gets a fresh
-            // Guid. Lookups elsewhere compare the record's ClientKeyApiId string with keyId.
+            // The existing key id is used to look up the record, while the new record gets the id
+            // of its own new key pair.
             try
             {
                 // Get existing API key information
                 var existingKeyInfo = await _apiKeyRepository.GetApiKeyInfoAsync(keyId);
                 if (existingKeyInfo == null)
                 {
-                    // This KeyNotFoundException is the class declared below in this namespace, not
-                    // the System.Collections.Generic one.
+                    // This KeyNotFoundException is the class declared below in this namespace; it
+                    // derives from the System.Collections.Generic one that callers catch.
                     throw new KeyNotFoundException($"API key with ID {keyId} not found");
                 }
 
@@ -136,7 +138,7 @@ namespace RSAKeyEncryptionManagement.Services
                 var newKeyInfo = await CreateApiKeyAsync(newApiKey, existingKeyInfo.Purpose);
 
                 // Mark old API key as rotated
-                var updateInfo = new ApiKeyInfo
+                var updateInfo = new ClientApiCredential
                 {
                     ClientKeyApiId = existingKeyInfo.ClientKeyApiId,
                     EncryptedApiKey = existingKeyInfo.EncryptedApiKey,
@@ -155,6 +157,7 @@ namespace RSAKeyEncryptionManagement.Services
                     CreatedBy = existingKeyInfo.CreatedBy,
                     LastUpdatedBy = "System Application",
                     MerchantCode = existingKeyInfo.MerchantCode,
+                    AuthTypeId = existingKeyInfo.AuthTypeId,
                 };
 
                 // Update attaches a new instance that has the same key, so every column shown is
@@ -253,9 +256,9 @@ namespace RSAKeyEncryptionManagement.Services
 
     /// <summary>
     /// This type shadows System.Collections.Generic.KeyNotFoundException inside this namespace.
-    /// Callers catching the framework type will not catch it.
+    /// It derives from the framework type, so callers catching that one catch it too.
     /// </summary>
-    public class KeyNotFoundException : Exception
+    public class KeyNotFoundException : System.Collections.Generic.KeyNotFoundException
     {
         public KeyNotFoundException(string message) : base(message)
         {

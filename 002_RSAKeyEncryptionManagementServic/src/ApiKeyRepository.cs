@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using RSAKeyEncryptionManagement.Database;
+using BFFCookieBridge.DataContext;
+using BFFCookieBridge.Entities;
 using RSAKeyEncryptionManagement.Interfaces;
 using RSAKeyEncryptionManagement.Models;
 
@@ -8,22 +9,22 @@ namespace RSAKeyEncryptionManagement.Services
 {
     public class ApiKeyRepository : IApiKeyRepository
     {
-        private readonly ApiKeyDbContext _dbContext;
+        private readonly ApplicationContext _dbContext;
         private readonly ILogger<ApiKeyRepository> _logger;
 
-        public ApiKeyRepository(ApiKeyDbContext dbContext, ILogger<ApiKeyRepository> logger)
+        public ApiKeyRepository(ApplicationContext dbContext, ILogger<ApiKeyRepository> logger)
         {
             _dbContext = dbContext;
             _logger = logger;
         }
 
-        public async Task SaveApiKeyInfoAsync(ApiKeyInfo apiKeyInfo)
+        public async Task SaveApiKeyInfoAsync(ClientApiCredential apiKeyInfo)
         {
             try
             {
                 // The record is tracked and saved in one step, so a duplicate ClientKeyApiId fails
                 // on save.
-                _dbContext.ApiKeys.Add(apiKeyInfo);
+                _dbContext.ClientKeyApi.Add(apiKeyInfo);
                 await _dbContext.SaveChangesAsync();
                 _logger.LogInformation($"API key info with ID {apiKeyInfo.ClientKeyApiId} saved successfully");
             }
@@ -34,13 +35,15 @@ namespace RSAKeyEncryptionManagement.Services
             }
         }
 
-        public async Task<ApiKeyInfo?> GetApiKeyInfoAsync(string keyId)
+        public async Task<ClientApiCredential?> GetApiKeyInfoAsync(string keyId)
         {
             try
             {
-                // ToString is called on the converted id inside the query. Whether it translates
-                // to SQL depends on how ClientKeyApiId is mapped.
-                return await _dbContext.ApiKeys.FirstOrDefaultAsync(k => k.ClientKeyApiId.ToString() == keyId);
+                // A keyId that is no Guid finds nothing. The record is read untracked, so an update
+                // may attach a new instance with the same id.
+                return Guid.TryParse(keyId, out var id)
+                    ? await _dbContext.ClientKeyApi.AsNoTracking().FirstOrDefaultAsync(k => k.ClientKeyApiId == new ClientKeyApiId(id))
+                    : null;
             }
             catch (Exception ex)
             {
@@ -49,11 +52,11 @@ namespace RSAKeyEncryptionManagement.Services
             }
         }
 
-        public async Task<IEnumerable<ApiKeyInfo>> GetAllApiKeysAsync()
+        public async Task<IEnumerable<ClientApiCredential>> GetAllApiKeysAsync()
         {
             try
             {
-                return await _dbContext.ApiKeys.ToListAsync();
+                return await _dbContext.ClientKeyApi.ToListAsync();
             }
             catch (Exception ex)
             {
@@ -62,14 +65,14 @@ namespace RSAKeyEncryptionManagement.Services
             }
         }
 
-        public async Task<IEnumerable<ApiKeyInfo>> GetExpiredApiKeysAsync()
+        public async Task<IEnumerable<ClientApiCredential>> GetExpiredApiKeysAsync()
         {
             try
             {
                 var now = DateTime.UtcNow;
                 // Records with a null ExpiresAt never match, because a comparison with null is not
                 // true.
-                return await _dbContext.ApiKeys.Where(k => k.ExpiresAt < now).ToListAsync();
+                return await _dbContext.ClientKeyApi.Where(k => k.ExpiresAt < now).ToListAsync();
             }
             catch (Exception ex)
             {
@@ -78,13 +81,13 @@ namespace RSAKeyEncryptionManagement.Services
             }
         }
 
-        public async Task UpdateApiKeyInfoAsync(ApiKeyInfo apiKeyInfo)
+        public async Task UpdateApiKeyInfoAsync(ClientApiCredential apiKeyInfo)
         {
             try
             {
                 // Update marks all properties as modified, so the record passed in must be
                 // complete.
-                _dbContext.ApiKeys.Update(apiKeyInfo);
+                _dbContext.ClientKeyApi.Update(apiKeyInfo);
                 await _dbContext.SaveChangesAsync();
                 _logger.LogInformation($"API key info with ID {apiKeyInfo.ClientKeyApiId} updated successfully");
             }
@@ -100,10 +103,12 @@ namespace RSAKeyEncryptionManagement.Services
             try
             {
                 // A missing id is ignored without error, so deleting twice is harmless.
-                var keyInfo = await _dbContext.ApiKeys.FirstOrDefaultAsync(k => k.ClientKeyApiId.ToString() == keyId);
+                var keyInfo = Guid.TryParse(keyId, out var id)
+                    ? await _dbContext.ClientKeyApi.FirstOrDefaultAsync(k => k.ClientKeyApiId == new ClientKeyApiId(id))
+                    : null;
                 if (keyInfo != null)
                 {
-                    _dbContext.ApiKeys.Remove(keyInfo);
+                    _dbContext.ClientKeyApi.Remove(keyInfo);
                     await _dbContext.SaveChangesAsync();
                     _logger.LogInformation($"API key info with ID {keyId} deleted successfully");
                 }

@@ -16,7 +16,7 @@ namespace BFFCookieBridge.DataContext
                 entity.ToTable("ClientApiCredential");
 
                 entity.Property(e => e.ClientKeyApiId)
-                    .HasColumnName("ClientKeyApiId")
+                    .HasColumnName("Id")
                     .ValueGeneratedOnAdd();
 
                 entity.HasKey(a => a.ClientKeyApiId);

@@ -80,5 +80,7 @@ namespace BFFCookieBridge.Entities
     public sealed record ClientKeyApiId(Guid Value)
     {
         public static ClientKeyApiId New() => new(Guid.NewGuid());
+
+        public override string ToString() => Value.ToString();
     }
 }

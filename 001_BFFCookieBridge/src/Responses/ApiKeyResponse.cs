@@ -1,5 +1,3 @@
-using BFFCookieBridge.ModelViews.CustomRegistration;
-
 namespace BFFCookieBridge.Responses;
 
 /// <summary>

@@ -4,11 +4,10 @@ using BFFCookieBridge.Encryptions.RsaEncryption;
 using BFFCookieBridge.Entities;
 using BFFCookieBridge.Helpers;
 using BFFCookieBridge.Interfaces;
-using BFFCookieBridge.ModelViews.GeneralManagementModels;
 using BFFCookieBridge.Responses;
 using Dapper;
 using Hangfire.Logging;
-using Microsoft.Data.SqlClient;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using System.Security.Cryptography;
@@ -49,7 +48,7 @@ namespace BFFCookieBridge.Services
         public async Task<ClientApiCredential> UpdateApplicationEncryptionKey(ClientSecretPackageResponse request, CancellationToken cancellationToken = default)
         {
             // Returns null when the code has no credential that is both active and not revoked.
-            var exiting= await _context.Set<ClientApiCredential>().FirstOrDefaultAsync(m=> m.Code == request.ApiCode && m.IsActive && !m.IsRevoked, cancellationToken);
+            var exiting= await _context.Set<ClientApiCredential>().AsNoTracking().FirstOrDefaultAsync(m=> m.Code == request.ApiCode && m.IsActive && !m.IsRevoked, cancellationToken);
             if (exiting != null) 
             {
                 // Identity fields are copied from the stored row, and only the key, expiry and
@@ -100,10 +99,10 @@ namespace BFFCookieBridge.Services
 
                 var parameters = new[]
                 {
-                    new SqlParameter("@IsRevoked", isRevoked),
-                    new SqlParameter("@LastUpdatedAt", lastUpdatedAt),
-                    new SqlParameter("@LastUpdatedBy", externalApiName),
-                    new SqlParameter("@Id", clientKeyApiId)
+                    new SqliteParameter("@IsRevoked", isRevoked),
+                    new SqliteParameter("@LastUpdatedAt", lastUpdatedAt),
+                    new SqliteParameter("@LastUpdatedBy", externalApiName),
+                    new SqliteParameter("@Id", clientKeyApiId.Value)
                 };
 
                // Runs immediately and outside SaveChangesAsync, so it is not part of the caller's
@@ -128,15 +127,12 @@ namespace BFFCookieBridge.Services
                 CreatedAt = DateTime.UtcNow,
                 IsRevoked = false,
                 IsActive = true,
-                ExpiresAt = expiresAt ?? DateTime.UtcNow.AddMonths(_appSettings.EncryptionKeyExpires)
-
-
+                ExpiresAt = expiresAt ?? DateTime.UtcNow.AddMonths(_appSettings.EncryptionKeyExpires),
+                LastUpdatedAt = null,
+                LastUpdatedBy = null,
+                CreatedBy = "System Application",
+                AuthTypeId = 2
             };
-
-            entity.LastUpdatedAt = null;
-            entity.LastUpdatedBy = null;
-            entity.CreatedBy = "System Application";
-            entity.AuthTypeId = 2;
 
             // The row is only staged here, so every caller has to call SaveChangesAsync for it to
             // be written.
@@ -155,6 +151,10 @@ namespace BFFCookieBridge.Services
             return Convert.ToBase64String(randomBytes).Replace("=", string.Empty).Replace("+", string.Empty).Replace("/", string.Empty);
         }
 
+
+        public async Task<ClientApiCredential> GetClientConfigAsync(string serviceCode) =>
+            await GetActiveClientApiCredentialAsync(serviceCode)
+            ?? throw new KeyNotFoundException($"No active credential for service code {serviceCode}");
 
         public async Task<ClientApiCredential> GetActiveClientApiCredentialAsync(string externalApiCode, CancellationToken cancellationToken = default)
         {

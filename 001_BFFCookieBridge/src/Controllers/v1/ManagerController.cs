@@ -87,7 +87,7 @@ public class ManagerController : ControllerBase
             var clientConfig = await _clientCredentialService.GetClientConfigAsync(serviceCode);
 
             // Build target URL
-            targetUrl = BuildTargetUrl(path, clientConfig.BaseUrl);
+            targetUrl = BuildTargetUrl(path, clientConfig.Url);
             _logger.LogInformation("Forwarding to: {TargetUrl}", targetUrl);
 
             // Use the request trace identifier as correlation id
@@ -255,7 +255,7 @@ public class ManagerController : ControllerBase
         var requestMessage = new HttpRequestMessage(method, targetUrl);
 
         // Copy body if present
-        await HandleRequestBodyAsync(requestMessage);
+        await HandleRequestBodyAsyncOld(requestMessage);
 
         // Copy headers
         CopyHeaders(requestMessage);

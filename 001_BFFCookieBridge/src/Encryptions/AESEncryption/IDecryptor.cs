@@ -1,0 +1,8 @@
+namespace BFFCookieBridge.Encryptions.AESEncryption
+{
+    public interface IDecryptor
+    {
+        string Decrypt(EncryptionResult encryptionResult);
+        string Decrypt(string encryptedAesData, string aesKey);
+    }
+}

@@ -1,0 +1,7 @@
+namespace BFFCookieBridge.Encryptions.AESEncryption
+{
+    public interface IEncryptor
+    {
+        EncryptionResult Encrypt(string plainText);
+    }
+}

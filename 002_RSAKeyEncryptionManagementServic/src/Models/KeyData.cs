@@ -1,0 +1,9 @@
+namespace RSAKeyEncryptionManagement.Models
+{
+    public class KeyData
+    {
+        public string? PrivateKey { get; set; }
+
+        public DateTime ExpiresAt { get; set; }
+    }
+}
