@@ -53,14 +53,16 @@ public class DownstreamHandler : HttpMessageHandler
 {
     public HttpRequestMessage? Request { get; private set; }
     public string? Body { get; private set; }
+    public HttpStatusCode Status { get; set; } = HttpStatusCode.OK;
+    public string MediaType { get; set; } = "application/json";
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Request = request;
         Body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
-        return new HttpResponseMessage(HttpStatusCode.OK)
+        return new HttpResponseMessage(Status)
         {
-            Content = new StringContent("{\"from\":\"downstream\"}", Encoding.UTF8, "application/json")
+            Content = new StringContent("{\"from\":\"downstream\"}", Encoding.UTF8, MediaType)
         };
     }
 }

@@ -38,7 +38,8 @@ public class ServiceCredentialTests(BffFactory factory) : IClassFixture<BffFacto
 
         var response = await client.SendAsync(Forward(HttpMethod.Post, "ORDERS", cookie));
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.Contains("downstream", await response.Content.ReadAsStringAsync());
+        Assert.Equal("{\"from\":\"downstream\"}", await response.Content.ReadAsStringAsync());
+        Assert.Equal("application/json", response.Content.Headers.ContentType!.MediaType);
         var sent = factory.Downstream.Request!;
         Assert.Equal("http://downstream.test/api/orders/42?x=1", sent.RequestUri!.ToString());
         Assert.Equal("{\"item\":\"book\"}", factory.Downstream.Body);
@@ -52,6 +53,10 @@ public class ServiceCredentialTests(BffFactory factory) : IClassFixture<BffFacto
         Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
         Assert.Contains("Invalid service code: NOPE", await invalid.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(Forward(HttpMethod.Get, "ORDERS", null))).StatusCode);
+
+        factory.Downstream.Status = HttpStatusCode.NotFound;
+        factory.Downstream.MediaType = "application/octet-stream";
+        Assert.Equal(HttpStatusCode.NotFound, (await client.SendAsync(Forward(HttpMethod.Get, "ORDERS", cookie))).StatusCode);
     }
 
     [Fact]
@@ -63,7 +68,8 @@ public class ServiceCredentialTests(BffFactory factory) : IClassFixture<BffFacto
         var rows = await factory.Get<ApplicationContext>().ClientKeyApi.Where(c => c.Code == "PAY").OrderBy(c => c.CreatedAt).ToListAsync();
         Assert.Equal(2, rows.Count);
         Assert.True(rows[0].IsRevoked);
-        var active = await factory.Get<IClientCredentialService>().GetActiveClientApiCredentialAsync("PAY");
+        var service = factory.Get<IClientCredentialService>();
+        var active = await service.GetActiveClientApiCredentialAsync("PAY");
         Assert.Equal(rows[1].ClientKeyApiId, active.ClientKeyApiId);
         var token = await factory.Get<IRsaEncryptionService>().DecryptAsync(active.EncryptedApiKey, active.Url);
         Assert.Matches("^[A-Z0-9]{60,86}$", token);
@@ -72,7 +78,7 @@ public class ServiceCredentialTests(BffFactory factory) : IClassFixture<BffFacto
 
         var expiresAt = DateTime.UtcNow.AddDays(30);
         var package = new ClientSecretPackageResponse { ApiCode = "PAY", ApiSecretKey = "new-secret", ExpiresAt = expiresAt };
-        Assert.Equal(active.ClientKeyApiId, (await factory.Get<IClientCredentialService>().UpdateApplicationEncryptionKey(package)).ClientKeyApiId);
+        Assert.Equal(active.ClientKeyApiId, (await service.UpdateApplicationEncryptionKey(package)).ClientKeyApiId);
         var updated = await factory.Get<IClientCredentialService>().GetActiveClientApiCredentialAsync("PAY");
         Assert.Equal("new-secret", updated.EncryptedApiKey);
         Assert.Equal(expiresAt, updated.ExpiresAt);

@@ -74,6 +74,8 @@ namespace BFFCookieBridge.Services
                     AuthTypeId = exiting.AuthTypeId 
                     
                 };
+                var tracked = _context.Set<ClientApiCredential>().Local.FirstOrDefault(m => m.ClientKeyApiId == exiting.ClientKeyApiId);
+                if (tracked != null) _context.Entry(tracked).State = EntityState.Detached;
                 _context.Set<ClientApiCredential>().Update(exiting);
                 await _context.SaveChangesAsync(cancellationToken);
                 return exiting;

@@ -600,6 +600,7 @@ public class ManagerController : ControllerBase
         // Clean up filename (remove quotes if present)
         fileName = fileName?.Trim('"');
 
+        Response.StatusCode = (int)response.StatusCode;
         return File(bytes, mediaType, fileName);
     }
 
@@ -626,7 +627,7 @@ public class ManagerController : ControllerBase
             HttpStatusCode.Conflict => Conflict(content ?? "Conflict"),
             HttpStatusCode.Created => Created(targetUrl, content),
             HttpStatusCode.Accepted => Accepted((object?)content),
-            HttpStatusCode.OK => Ok(content),
+            HttpStatusCode.OK => Content(content, response.Content.Headers.ContentType?.ToString()),
             _ => StatusCode((int)response.StatusCode, content)
         };
     }
