@@ -48,7 +48,7 @@ namespace BFFCookieBridge.Services
         public async Task<ClientApiCredential> UpdateApplicationEncryptionKey(ClientSecretPackageResponse request, CancellationToken cancellationToken = default)
         {
             // Returns null when the code has no credential that is both active and not revoked.
-            var exiting= await _context.Set<ClientApiCredential>().AsNoTracking().FirstOrDefaultAsync(m=> m.Code == request.ApiCode && m.IsActive && !m.IsRevoked, cancellationToken);
+            var exiting= await _context.Set<ClientApiCredential>().FirstOrDefaultAsync(m=> m.Code == request.ApiCode && m.IsActive && !m.IsRevoked, cancellationToken);
             if (exiting != null) 
             {
                 // Identity fields are copied from the stored row, and only the key, expiry and
