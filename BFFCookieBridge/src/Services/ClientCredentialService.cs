@@ -109,7 +109,7 @@ namespace BFFCookieBridge.Services
 
                // Runs immediately and outside SaveChangesAsync, so it is not part of the caller's
                // later save.
-               var rowsAffected= await _context.Database.ExecuteSqlRawAsync(
+               await _context.Database.ExecuteSqlRawAsync(
                     "UPDATE ClientApiCredential SET IsRevoked = @IsRevoked, IsActive = @IsRevoked,  LastUpdatedAt = @LastUpdatedAt, LastUpdatedBy = @LastUpdatedBy WHERE Id = @Id",
                     parameters
                 );
@@ -160,15 +160,13 @@ namespace BFFCookieBridge.Services
 
         public async Task<ClientApiCredential> GetActiveClientApiCredentialAsync(string externalApiCode, CancellationToken cancellationToken = default)
         {
-            var apiCredential = await _context.ClientKeyApi.Where(k => k.Code == externalApiCode && k.IsActive && !k.IsRevoked).FirstOrDefaultAsync(cancellationToken);
-            return apiCredential;
+            return await _context.ClientKeyApi.Where(k => k.Code == externalApiCode && k.IsActive && !k.IsRevoked).FirstOrDefaultAsync(cancellationToken);
         }
         public async Task<List<ClientApiCredential>> GetAllActiveClientApiCredentialAsync(CancellationToken cancellationToken = default)
         {
             // Filters on IsActive only, so it can include rows that the single lookup above
             // excludes as revoked.
-            var apiCredential = await _context.ClientKeyApi.Where(k => k.IsActive).ToListAsync(cancellationToken);
-            return apiCredential;
+            return await _context.ClientKeyApi.Where(k => k.IsActive).ToListAsync(cancellationToken);
         }
 
     }

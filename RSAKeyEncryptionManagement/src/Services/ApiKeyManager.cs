@@ -30,9 +30,7 @@ namespace RSAKeyEncryptionManagement.Services
             _privateKeyStorage = privateKeyStorage;
             _configuration = configuration;
             _logger = logger;
-            // The null-forgiving operator does not change the result: a missing setting is still
-            // null here, so the throw fires.
-            _merchantCode = _configuration["AppSettings:MerchantCode"]!
+            _merchantCode = _configuration["AppSettings:MerchantCode"]
                 ?? throw new ArgumentNullException(nameof(_merchantCode), "MerchantCode is not configured.");
 
 

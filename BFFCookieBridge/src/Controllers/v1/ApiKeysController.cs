@@ -91,9 +91,7 @@ public class ApiKeysController : ControllerBase
     {
         try
         {
-            var apiKey = await _apiKeyManager.GetDecryptedApiKeyAsync(keyId);
-
-            return apiKey;
+            return await _apiKeyManager.GetDecryptedApiKeyAsync(keyId);
         }
         catch (KeyNotFoundException ex)
         {

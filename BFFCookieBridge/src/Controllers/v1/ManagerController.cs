@@ -47,9 +47,8 @@ public class ManagerController : ControllerBase
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
         // Create the named HttpClient and store it in the field
-        var httpClient = httpClientFactory?.CreateClient("ManagerController")
-                         ?? throw new ArgumentNullException(nameof(httpClientFactory));
-        _httpClient = httpClient;
+        _httpClient = httpClientFactory?.CreateClient("ManagerController")
+                      ?? throw new ArgumentNullException(nameof(httpClientFactory));
 
         _httpClientTimeout = GetConfiguredTimeout();
         _apiKeyHeaderName = GetRequiredConfigValue(KeyHeaderNameConfigKey);
@@ -385,7 +384,7 @@ public class ManagerController : ControllerBase
                 {
                     // Skip the Content-Type header as we do not need it being repeated but
                     // only intended for the content buffer
-                    if (header.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase) == true)
+                    if (header.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     // Remove the header if it already exists (tryadd will fail)
@@ -550,8 +549,7 @@ public class ManagerController : ControllerBase
                 try
                 {
                     var content = await response.Content.ReadAsStringAsync();
-                    var contentPreview = content;
-                    sb.AppendLine($"Response Content: {contentPreview}");
+                    sb.AppendLine($"Response Content: {content}");
                 }
                 catch (Exception ex)
                 {
@@ -576,7 +574,6 @@ public class ManagerController : ControllerBase
         if (mediaType.Equals("application/problem+json", StringComparison.OrdinalIgnoreCase))
         {
             var problemJson = await response.Content.ReadAsStringAsync();
-            var problemJsonPreview = problemJson;
             _logger.LogInformation("Received problem+json response. Status: {StatusCode}", response.StatusCode);
 
             Response.StatusCode = (int)response.StatusCode;

@@ -37,8 +37,7 @@ namespace BFFCookieBridge.Encryptions.AESEncryption
                     encryptedData = msEncrypt.ToArray();
                 }
 
-                var finalResult = EncryptionResult.CreateEncryptedData(encryptedData, aes.IV, Convert.ToBase64String(aes.Key));
-                return finalResult;
+                return EncryptionResult.CreateEncryptedData(encryptedData, aes.IV, Convert.ToBase64String(aes.Key));
             }
             catch (CryptographicException ex)
             {
