@@ -48,37 +48,37 @@ namespace BFFCookieBridge.Services
         public async Task<ClientApiCredential> UpdateApplicationEncryptionKey(ClientSecretPackageResponse request, CancellationToken cancellationToken = default)
         {
             // Returns null when the code has no credential that is both active and not revoked.
-            var exiting= await _context.Set<ClientApiCredential>().FirstOrDefaultAsync(m=> m.Code == request.ApiCode && m.IsActive && !m.IsRevoked, cancellationToken);
-            if (exiting != null) 
+            var existing= await _context.Set<ClientApiCredential>().FirstOrDefaultAsync(m=> m.Code == request.ApiCode && m.IsActive && !m.IsRevoked, cancellationToken);
+            if (existing != null) 
             {
                 // Identity fields are copied from the stored row, and only the key, expiry and
                 // update stamps take new values. LastUpdatedBy is set to the credential's own
                 // Name.
-                exiting = new ClientApiCredential
+                existing = new ClientApiCredential
                 {
-                    ClientKeyApiId = exiting.ClientKeyApiId,
+                    ClientKeyApiId = existing.ClientKeyApiId,
                     EncryptedApiKey = request.ApiSecretKey,
-                    Name = exiting.Name,
-                    Url = exiting.Url,
-                    Code = exiting.Code,
-                    MerchantCode = exiting.MerchantCode,
-                    PublicKey = exiting.PublicKey,
-                    CreatedAt = exiting.CreatedAt,
+                    Name = existing.Name,
+                    Url = existing.Url,
+                    Code = existing.Code,
+                    MerchantCode = existing.MerchantCode,
+                    PublicKey = existing.PublicKey,
+                    CreatedAt = existing.CreatedAt,
                     IsRevoked = false,
                     IsActive = true,
                     ExpiresAt = request.ExpiresAt ?? DateTime.UtcNow.AddMonths(_appSettings.EncryptionKeyExpires),
 
                     LastUpdatedAt = DateTime.UtcNow,
-                    LastUpdatedBy = exiting.Name ,
-                    CreatedBy = exiting.CreatedBy ,
-                    AuthTypeId = exiting.AuthTypeId 
+                    LastUpdatedBy = existing.Name ,
+                    CreatedBy = existing.CreatedBy ,
+                    AuthTypeId = existing.AuthTypeId 
                     
                 };
-                var tracked = _context.Set<ClientApiCredential>().Local.FirstOrDefault(m => m.ClientKeyApiId == exiting.ClientKeyApiId);
+                var tracked = _context.Set<ClientApiCredential>().Local.FirstOrDefault(m => m.ClientKeyApiId == existing.ClientKeyApiId);
                 if (tracked != null) _context.Entry(tracked).State = EntityState.Detached;
-                _context.Set<ClientApiCredential>().Update(exiting);
+                _context.Set<ClientApiCredential>().Update(existing);
                 await _context.SaveChangesAsync(cancellationToken);
-                return exiting;
+                return existing;
             }
             return null;
         }
